@@ -78,6 +78,7 @@ namespace STOPEPAsynchPlugin
 
 			if (serverOrWorkStation == "Server")
 			{
+				stoInfo.GetSTOVersion();
 				pd.CustomEnvironmentFields.Add("ClientId", stoInfo.GetSTOClientId());
 				pd.SageIdentityAtlasID = pd.SageIdentityCustomerID = pd.SageIdentityUserID = stoInfo.GetSTOClientId();
                 pd.CustomEnvironmentFields.Add("ClientName", stoInfo.GetSTOClientName());

@@ -168,9 +168,8 @@ namespace STOPEPAsynchPlugin
             }
             else
             {
-                // Registry.GetValue returns null when the key itself is missing, which makes
-                // ToString throw.
-                string strPrecisionRegName = Registry.GetValue(HKLM_HIVE + EST_PRECISION_SUBKEY, "RegistrationName", "").ToString();
+                // Registry.GetValue returns null when the key itself is missing.
+                string strPrecisionRegName = Convert.ToString(Registry.GetValue(HKLM_HIVE + EST_PRECISION_SUBKEY, "RegistrationName", ""));
                 if (!String.IsNullOrEmpty(strPrecisionRegName))
                 {
                     strClientName = strPrecisionRegName;

@@ -180,9 +180,7 @@ namespace STOPEPAsynchPlugin
         {
             if (status.Equals(CommonMethods.RESULT_SUCCESS))
             {
-                // Stored in UTC while the comparison in SupplementData uses local time, so the
-                // interval can shift by the UTC offset.
-                _atu.LastSent = DateTime.UtcNow;
+                _atu.LastSent = DateTime.Now;
                 // Counts restart only after a confirmed upload; a failed upload keeps them for the
                 // next try.
                 _atu.Uses.Clear();
