@@ -87,11 +87,9 @@ namespace STOPEPAsynchPlugin.Tests
             return port;
         }
 
-        protected string WriteDataFile(string name, string text)
+        protected void WriteDataFile(string name, string text)
         {
-            string path = Path.Combine(_dataDirectory, name);
-            File.WriteAllText(path, text);
-            return path;
+            File.WriteAllText(Path.Combine(_dataDirectory, name), text);
         }
     }
 }
