@@ -63,6 +63,7 @@ namespace STOPEPAsynchPlugin
                     }
                     sr.Close();
                 }
+                baseKey.Close();
             }
 
             if (stoAppId == "")   // This plugin always sends the version, so don't need to send here

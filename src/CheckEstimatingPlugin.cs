@@ -64,6 +64,7 @@ namespace STOPEPAsynchPlugin
                     }
                     sr.Close();
                 }
+                baseKey.Close();
             }
 
             if (stoAppId == "")   // This plugin always sends the version, so don't need to send here

@@ -135,15 +135,19 @@ namespace STOPEPAsynchPlugin
             // Try current user
             RegistryKey c = Registry.CurrentUser.OpenSubKey(BROWSER_KEY);
             if (c == null || c.SubKeyCount == 0)
+            {
+                if (c != null)
+                    c.Close();
                 // Try local machine
                 c = Registry.LocalMachine.OpenSubKey(BROWSER_KEY);
+            }
 
             if (c != null && c.SubKeyCount > 0)
             {
                 switch (checkType)
                 {
                     case CommonMethods.BrowserCheckType.Default:
-                        webBrowserStatus = c.GetValue("").ToString();
+                        webBrowserStatus = c.GetValue("", string.Empty).ToString();
                         break;
 
                     case CommonMethods.BrowserCheckType.Installed:
@@ -154,7 +158,8 @@ namespace STOPEPAsynchPlugin
 
                             if (d != null)
                             {
-                                string p = d.GetValue("").ToString();
+                                string p = d.GetValue("", string.Empty).ToString();
+                                d.Close();
                                 p = p.Replace("\"", "");
 
                                 try
@@ -172,22 +177,28 @@ namespace STOPEPAsynchPlugin
                 }
 
             }
+            if (c != null)
+                c.Close();
             return webBrowserStatus;
         }
 
         private static Boolean IsWebServerRunning(string url)
         {
-            return GetFromUrl(url) == null ? false : true;
+            using (HttpWebResponse webResponse = GetFromUrl(url))
+            {
+                return webResponse == null ? false : true;
+            }
         }
 
         private static string GetWebServerType(string url)
         {
             string serverType = string.Empty;
 
-            HttpWebResponse webResponse = GetFromUrl(url);
-
-            if (webResponse != null)
-                serverType = webResponse.Server;
+            using (HttpWebResponse webResponse = GetFromUrl(url))
+            {
+                if (webResponse != null)
+                    serverType = webResponse.Server;
+            }
 
             return serverType;
         }
@@ -223,6 +234,7 @@ namespace STOPEPAsynchPlugin
                     pepSettingsDirectory = baseKey.GetValue(Resources.WorkstationAppDataDirectory, string.Empty).ToString();
                 if (string.IsNullOrEmpty(pepSettingsDirectory))
                     pepSettingsDirectory = baseKey.GetValue(Resources.AppDataDirectory, string.Empty).ToString();
+                baseKey.Close();
             }
 
             return pepSettingsDirectory;

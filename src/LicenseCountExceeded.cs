@@ -28,7 +28,10 @@ namespace STOPEPAsynchPlugin
                 {
                     RegistryKey pepKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Sage\PEP");
                     if (pepKey != null)
+                    {
                         _alciFilePath = Path.Combine(     pepKey.GetValue("PEPWSMessageDirectory", "").ToString(), fileID);
+                        pepKey.Close();
+                    }
 
                     if (File.Exists(_alciFilePath))
                     {

@@ -80,6 +80,7 @@ namespace STOPEPAsynchPlugin
             }
 
             string dir = key.GetValue("Shared Directory", "").ToString();
+            key.Close();
             if (string.IsNullOrEmpty(dir))
             {
                 _suiteVersion = "";
@@ -120,17 +121,20 @@ namespace STOPEPAsynchPlugin
                 if (key_current != null)
                 {
                     string tempClientId = key_current.GetValue("ClientNumber", "").ToString();
+                    key_current.Close();
                     if(tempClientId !=null)
                     {
                         strClientId = tempClientId;
                     }
                 }
+                key.Close();
             }
             else
             {
                 RegistryKey key1 = Registry.LocalMachine.OpenSubKey(STO_OFFICE_EST_SUBKEY);
                 if (key1 != null)
                 {
+                    key1.Close();
                     strClientId = "Not Applicable";
                 }
             }
@@ -159,12 +163,14 @@ namespace STOPEPAsynchPlugin
                 if (key_current != null)
                 {
                     string tempClientName = key_current.GetValue("RegistrationName", "").ToString();
+                    key_current.Close();
                     if (tempClientName != null)
                     {
                         strClientName = tempClientName;
                     }
                 }
 
+                key.Close();
             }
             else
             {
@@ -194,6 +200,7 @@ namespace STOPEPAsynchPlugin
 
             string appData = registryKey.GetValue(Resources.AppDataDirectory, "").ToString();
             string localAppData = registryKey.GetValue(Resources.LocalAppDataDirectory, "").ToString();
+            registryKey.Close();
             
             // A workstation has separate shared and local data folders; equal folders mean the
             // data lives on this machine.
@@ -255,6 +262,7 @@ namespace STOPEPAsynchPlugin
             if (key != null)
             {
                 systemDirectory = key.GetValue(Resources.AppDataDirectory, "").ToString();
+                key.Close();
             }
             
             return systemDirectory;

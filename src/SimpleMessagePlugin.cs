@@ -13,6 +13,13 @@ namespace STOPEPAsynchPlugin
         private string _commandID;
         private readonly STOApplicationInfo stoAppInfo = new STOApplicationInfo();
 
+        /// <summary>
+        /// For COM activation by ProgId, which needs a parameterless constructor; no command id is set.
+        /// </summary>
+        public SimpleMessagePlugin()
+        {
+        }
+
         public SimpleMessagePlugin(string commandID)
         {
             _commandID = commandID;

@@ -18,51 +18,54 @@ namespace STOPEPAsynchPlugin
             string outputString = string.Empty;
             try
             {
-                ServerManager serverManager = new ServerManager();
-                Site website;
-                RegistryKey key;
+                using (ServerManager serverManager = new ServerManager())
+                {
+                    Site website;
+                    RegistryKey key;
 
                 
-                switch (siteType)
-                {
-                    case WebsiteType.Default:
-                        try
-                        {                            
-                            website = serverManager.Sites["Default Web Site"];
-                            // Uses the physical path of the root application's first virtual
-                            // directory.
-                            outputString = "Name: " + website.Name + ", Path: " + website.Applications["/"].VirtualDirectories[0].Attributes["physicalPath"].Value.ToString();
-                        }
-                        catch
-                        {
-                            // Used when IIS management fails or the site is absent; a missing key
-                            // here throws to the outer catch, giving "Not found".
-                            key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\INetStp");
-
-                            outputString = "Name: Default Web Site, Path: " + key.GetValue("PathWWWRoot").ToString();
-                        }
-                        break;
-
-                    case WebsiteType.Other:
-                        {                          
-                            Configuration config = serverManager.GetApplicationHostConfiguration();
-                            ConfigurationSection sitesSection = config.GetSection("system.applicationHost/sites");
-                            ConfigurationElementCollection sitesCollection = sitesSection.GetCollection();
-
-                            foreach (Site site in serverManager.Sites)
-                            {
-                                if (site.Name != "Default Web Site")
-                                {
-                                    // Each entry ends with ";"; with no other sites the result is
-                                    // empty.
-                                    outputString = outputString + "Name: " + site.Name + ", Path: " + site.Applications["/"].VirtualDirectories[0].Attributes["physicalPath"].Value.ToString() + ";";
-                                }
+                    switch (siteType)
+                    {
+                        case WebsiteType.Default:
+                            try
+                            {                            
+                                website = serverManager.Sites["Default Web Site"];
+                                // Uses the physical path of the root application's first virtual
+                                // directory.
+                                outputString = "Name: " + website.Name + ", Path: " + website.Applications["/"].VirtualDirectories[0].Attributes["physicalPath"].Value.ToString();
                             }
+                            catch
+                            {
+                                // Used when IIS management fails or the site is absent; a missing key
+                                // here throws to the outer catch, giving "Not found".
+                                key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\INetStp");
 
+                                outputString = "Name: Default Web Site, Path: " + key.GetValue("PathWWWRoot").ToString();
+                                key.Close();
+                            }
                             break;
-                        }
-                    default:
-                        break;
+
+                        case WebsiteType.Other:
+                            {                          
+                                Configuration config = serverManager.GetApplicationHostConfiguration();
+                                ConfigurationSection sitesSection = config.GetSection("system.applicationHost/sites");
+                                ConfigurationElementCollection sitesCollection = sitesSection.GetCollection();
+
+                                foreach (Site site in serverManager.Sites)
+                                {
+                                    if (site.Name != "Default Web Site")
+                                    {
+                                        // Each entry ends with ";"; with no other sites the result is
+                                        // empty.
+                                        outputString = outputString + "Name: " + site.Name + ", Path: " + site.Applications["/"].VirtualDirectories[0].Attributes["physicalPath"].Value.ToString() + ";";
+                                    }
+                                }
+
+                                break;
+                            }
+                        default:
+                            break;
+                    }
                 }
             }
             catch

@@ -13,7 +13,7 @@ namespace Microsoft.Web.Administration
     /// <summary>
     /// IIS's configuration on this machine
     /// </summary>
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         private readonly Configuration _configuration;
 
@@ -32,6 +32,13 @@ namespace Microsoft.Web.Administration
         public Configuration GetApplicationHostConfiguration()
         {
             return _configuration;
+        }
+
+        /// <summary>
+        /// Holds no handle: the file is read whole when the manager is made.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 

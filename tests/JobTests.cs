@@ -3,6 +3,7 @@ namespace STOPEPAsynchPlugin.Tests
     using System;
     using System.IO;
     using System.Runtime.Serialization.Formatters.Binary;
+    using Microsoft.Win32;
     using PEPAsynchCommon;
     using Xunit;
 
@@ -99,6 +100,15 @@ namespace STOPEPAsynchPlugin.Tests
             Assert.Equal("STO Started", plugin.CommandID());
             Assert.True(plugin.SupplementData(pd));
             AssertClientAndWebFields(pd);
+
+            // COM makes the plugin through its parameterless constructor; browser keys may hold
+            // no default value.
+            Registry.LocalMachine.OpenSubKey(@"Software\Clients\StartMenuInternet", true).DeleteValue("");
+            Registry.LocalMachine.OpenSubKey(@"Software\Clients\StartMenuInternet\browser.exe\shell\open\command", true).DeleteValue("");
+            pd = new PEPData();
+            Assert.True(((SimpleMessagePlugin)Activator.CreateInstance(typeof(SimpleMessagePlugin))).SupplementData(pd));
+            Assert.Equal(string.Empty, pd.CustomEnvironmentFields["DefaultWebBrowser"]);
+            Assert.Equal("browser.exe: Unknown; ", pd.CustomEnvironmentFields["InstalledWebBrowsers"]);
         }
 
         private static void AssertClientAndWebFields(PEPData pd)
