@@ -131,11 +131,11 @@ namespace STOPEPAsynchPlugin
 
         private static string FormatVersion(string stoVersion)
         {
-            char[] trimmer = {'.'};
+            char[] separator = {'.'};
 
             if (stoVersion.IndexOf(" ") > 0)
                 stoVersion = stoVersion.Substring(0, stoVersion.IndexOf(" "));
-            string[] verparts = stoVersion.Split(trimmer);
+            string[] verparts = stoVersion.Split(separator);
             for (int i = 0; i < verparts.Length; ++i)
                 verparts[i] = verparts[i].PadLeft(3, '0');
             return String.Join(string.Empty, verparts);

@@ -133,38 +133,38 @@ namespace STOPEPAsynchPlugin
             string webBrowserStatus = string.Empty;
 
             // Try current user
-            RegistryKey c = Registry.CurrentUser.OpenSubKey(BROWSER_KEY);
-            if (c == null || c.SubKeyCount == 0)
+            RegistryKey browsersKey = Registry.CurrentUser.OpenSubKey(BROWSER_KEY);
+            if (browsersKey == null || browsersKey.SubKeyCount == 0)
             {
-                if (c != null)
-                    c.Close();
+                if (browsersKey != null)
+                    browsersKey.Close();
                 // Try local machine
-                c = Registry.LocalMachine.OpenSubKey(BROWSER_KEY);
+                browsersKey = Registry.LocalMachine.OpenSubKey(BROWSER_KEY);
             }
 
-            if (c != null && c.SubKeyCount > 0)
+            if (browsersKey != null && browsersKey.SubKeyCount > 0)
             {
                 switch (checkType)
                 {
                     case CommonMethods.BrowserCheckType.Default:
-                        webBrowserStatus = c.GetValue("", string.Empty).ToString();
+                        webBrowserStatus = browsersKey.GetValue("", string.Empty).ToString();
                         break;
 
                     case CommonMethods.BrowserCheckType.Installed:
-                        foreach (string s in c.GetSubKeyNames())
+                        foreach (string s in browsersKey.GetSubKeyNames())
                         {
                             string subKey = s + @"\shell\open\command";
-                            RegistryKey d = c.OpenSubKey(subKey);
+                            RegistryKey commandKey = browsersKey.OpenSubKey(subKey);
 
-                            if (d != null)
+                            if (commandKey != null)
                             {
-                                string p = d.GetValue("", string.Empty).ToString();
-                                d.Close();
-                                p = p.Replace("\"", "");
+                                string browserPath = commandKey.GetValue("", string.Empty).ToString();
+                                commandKey.Close();
+                                browserPath = browserPath.Replace("\"", "");
 
                                 try
                                 {
-                                    FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(p);
+                                    FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(browserPath);
 									webBrowserStatus = webBrowserStatus + s + ": " + myFileVersionInfo.FileVersion.ToString() + "; ";
                                 }
                                 catch (Exception ex)
@@ -177,8 +177,8 @@ namespace STOPEPAsynchPlugin
                 }
 
             }
-            if (c != null)
-                c.Close();
+            if (browsersKey != null)
+                browsersKey.Close();
             return webBrowserStatus;
         }
 

@@ -97,20 +97,20 @@ namespace STOPEPAsynchPlugin
                 return false;
 
             string licenseKey = tokens[0];
-            int maxNameLictenses = int.Parse(tokens[1]);
+            int maxNamedLicenses = int.Parse(tokens[1]);
 
             if (_alci.Incidents.ContainsKey(licenseKey))
                 ++_alci.Incidents[licenseKey].TimesExceeded;
             else
-                _alci.Incidents.Add(licenseKey, new ApplicationLicenseUseInformation(maxNameLictenses));
+                _alci.Incidents.Add(licenseKey, new ApplicationLicenseUseInformation(maxNamedLicenses));
 
             SerializeAccumulatedLicenseCountInformation();
 
             // Ony need to send every twenty four hours
             pd.Tag2 = null;
 
-            TimeSpan tl = DateTime.UtcNow - _alci.LastSent;
-            if (tl.Days < 1)
+            TimeSpan timeSinceLastSent = DateTime.UtcNow - _alci.LastSent;
+            if (timeSinceLastSent.Days < 1)
                 return false;
 
             CommonMethods.GetClientAndInstallationInfo(pd);
@@ -122,7 +122,7 @@ namespace STOPEPAsynchPlugin
                 pd.ApplicationDataFields.Add(assoc.Key, assoc.Value.NumUses + ":" + assoc.Value.TimesExceeded);
 
             if ( ! DateTime.MinValue.Equals(_alci.LastSent) ) // Useful for debugging
-                pd.ApplicationDataFields.Add("TimeSpan", tl.ToString());
+                pd.ApplicationDataFields.Add("TimeSpan", timeSinceLastSent.ToString());
 
             return true;
         }

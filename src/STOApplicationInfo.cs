@@ -131,10 +131,10 @@ namespace STOPEPAsynchPlugin
             }
             else
             {
-                RegistryKey key1 = Registry.LocalMachine.OpenSubKey(STO_OFFICE_EST_SUBKEY);
-                if (key1 != null)
+                RegistryKey estimatingKey = Registry.LocalMachine.OpenSubKey(STO_OFFICE_EST_SUBKEY);
+                if (estimatingKey != null)
                 {
-                    key1.Close();
+                    estimatingKey.Close();
                     strClientId = "Not Applicable";
                 }
             }
@@ -238,16 +238,16 @@ namespace STOPEPAsynchPlugin
                 dataAccessDoc.XmlResolver = null;
                 dataAccessDoc.Load(actDataAccessXMLPath);
 
-                XmlNode HST = dataAccessDoc.SelectSingleNode("//Configuration/RegistrationName");
-                if (HST != null)
+                XmlNode configurationNode = dataAccessDoc.SelectSingleNode("//Configuration/RegistrationName");
+                if (configurationNode != null)
                 {
-                    _registrationName = HST.InnerText;
+                    _registrationName = configurationNode.InnerText;
                 }
 
-                HST = dataAccessDoc.SelectSingleNode("//Configuration/ClientNumber");
-                if (HST != null)
+                configurationNode = dataAccessDoc.SelectSingleNode("//Configuration/ClientNumber");
+                if (configurationNode != null)
                 {
-                    _registrationNumber = HST.InnerText;
+                    _registrationNumber = configurationNode.InnerText;
                 }
             }
         }

@@ -135,9 +135,9 @@ namespace STOPEPAsynchPlugin
             // Clears the tag so the raw task text is not sent with the report.
             pd.Tag2 = null;
 
-            TimeSpan timeUntilSend = DateTime.Now - _atu.LastSent;
+            TimeSpan timeSinceLastSent = DateTime.Now - _atu.LastSent;
             // Days is whole days only; 13 days 23 hours still counts as 13.
-            if (timeUntilSend.Days < _atu.DaysUntilNextSend)
+            if (timeSinceLastSent.Days < _atu.DaysUntilNextSend)
             {
                 return false;
             }
@@ -157,7 +157,7 @@ namespace STOPEPAsynchPlugin
 
             if (!TimeSpan.MinValue.Equals(_atu.LastSent))
             {
-                pd.ApplicationDataFields.Add("TimeSpan", timeUntilSend.ToString());
+                pd.ApplicationDataFields.Add("TimeSpan", timeSinceLastSent.ToString());
             }
             
             CommonMethods.GetClientAndInstallationInfo(pd);
