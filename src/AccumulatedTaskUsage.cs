@@ -69,7 +69,7 @@ namespace STOPEPAsynchPlugin
          
             // Gives a value from 15 - 6 = 9 to 19 - 0 = 19 days; for example, Next returning 2 on
             // a Wednesday (3) gives 17 - 3 = 14.
-            _daysUntilNextSend = (((int)r.Next(5) + 15) - (int)DateTime.Now.DayOfWeek );
+            _daysUntilNextSend = ((r.Next(5) + 15) - (int)DateTime.Now.DayOfWeek );
 
         }
 

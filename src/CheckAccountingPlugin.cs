@@ -91,8 +91,7 @@ namespace STOPEPAsynchPlugin
                 }
 
                 StreamWriter sw = new StreamWriter(pepSettingsFile, false);
-                string str = Resources.CurrentSTOAccountingVersion + "=" + stoActgVersion;
-                sw.WriteLine(str);
+                sw.WriteLine(Resources.CurrentSTOAccountingVersion + "=" + stoActgVersion);
                 sw.WriteLine(Resources.STOAppId + "=" + stoAppId);
                 sw.WriteLine(Resources.TargetURL + "=" + targetURL);
                 sw.Flush();

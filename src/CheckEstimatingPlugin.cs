@@ -152,8 +152,7 @@ namespace STOPEPAsynchPlugin
                 }
 
                 StreamWriter sw = new StreamWriter(pepSettingsFile, false);
-                string str = Resources.CurrentSTOEstimatingVersion + "=" + stoEstVersion;
-                sw.WriteLine(str);
+                sw.WriteLine(Resources.CurrentSTOEstimatingVersion + "=" + stoEstVersion);
                 sw.WriteLine(Resources.STOAppId + "=" + stoAppId);
                 sw.WriteLine(Resources.TargetURL + "=" + targetURL);
                 sw.Flush();
