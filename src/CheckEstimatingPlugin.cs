@@ -89,9 +89,9 @@ namespace STOPEPAsynchPlugin
             ProductManifestLite pm = new ProductManifestLite();
 
             // Try to guess the edition
-            _stoEstFullCDVersion = pm.GetProductVersion("Timberline Office", stoAppInfo.SuiteVersion, "EST_APP_EXTENDED");
+            _stoEstFullCDVersion = pm.GetProductVersion(STOApplicationInfo.TIMBERLINE_OFFICE, stoAppInfo.SuiteVersion, "EST_APP_EXTENDED");
             if (string.IsNullOrEmpty(_stoEstFullCDVersion))
-                _stoEstFullCDVersion = pm.GetProductVersion("Timberline Office", stoAppInfo.SuiteVersion, "EST_APP_STANDARD");
+                _stoEstFullCDVersion = pm.GetProductVersion(STOApplicationInfo.TIMBERLINE_OFFICE, stoAppInfo.SuiteVersion, "EST_APP_STANDARD");
 
             return _stoEstFullCDVersion;
         }
